@@ -1,0 +1,65 @@
+namespace Zalmerio.FctTool.Core.Ant
+{
+    using System.Diagnostics.CodeAnalysis;
+    using System.Xml;
+
+    /// <summary>
+    /// Represents an FileProperty Task in MiniANT scripting interface.
+    /// </summary>
+    internal class FilePropertyTask : ITask
+    {
+        /// <summary>
+        /// XML element.
+        /// </summary>
+        [SuppressMessage("Microsoft.Design", "CA1051:DoNotDeclareVisibleInstanceFields", Justification = "This is a POCO class")]
+        XmlElement propertyElement;
+
+        /// <summary>
+        /// Internal initialization.
+        /// </summary>
+        /// <param name="owner">Parent object.</param>
+        internal FilePropertyTask(MiniAnt owner)
+        {
+            Owner = owner;
+        }
+
+        /// <summary>
+        /// Actual parent object.
+        /// </summary>
+        public MiniAnt Owner { get; private set; }
+
+        /// <summary>
+        /// Main execution method of the task.
+        /// </summary>
+        public void Execute()
+        {
+            // Building here rather than in Init lets a later task redefine a property that an
+            // earlier task used.
+            var property = FileProperty.CreateFromXml(Owner, propertyElement);
+            Owner.AddProperty(property);
+        }
+
+        /// <summary>
+        /// Static instance initialization from XML element.
+        /// </summary>
+        /// <param name="owner">Parent object.</param>
+        /// <param name="element">XML element.</param>
+        /// <returns>The resulting Task object.</returns>
+        internal static ITask CreateFromXml(MiniAnt owner, XmlElement element)
+        {
+            var result = new FilePropertyTask(owner);
+            result.Init(element);
+            return result;
+        }
+
+        /// <summary>
+        /// Instance XML initialization.
+        /// </summary>
+        /// <param name="element">XML element.</param>
+        void Init(XmlElement element)
+        {
+            // The element is kept unparsed until the task runs.
+            propertyElement = element;
+        }
+    }
+}
