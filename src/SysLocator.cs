@@ -1,4 +1,3 @@
-using Zalmerio.Protocols;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -447,7 +447,7 @@ namespace Zalmerio.FctTool.Core
             return result;
         }
 
-        internal bool GetBoolSetting(string settingId, bool defaultValue)
+        internal bool GetBoolSetting(string settingId, bool defaultValue = false)
         {
             SettingInfo setting = GetSettingInfo(settingId);
             if (null != setting)
@@ -466,7 +466,7 @@ namespace Zalmerio.FctTool.Core
             return defaultValue;
         }
 
-        internal string GetStringSetting(string settingId, string defaultValue)
+        internal string GetStringSetting(string settingId, string defaultValue = null)
         {
             SettingInfo setting = GetSettingInfo(settingId);
             if (null != setting)

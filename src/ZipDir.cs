@@ -194,8 +194,8 @@ namespace Zalmerio.FctTool.Core
         /// </summary>
         /// <param name="sourceFileName">Source file name</param>
         /// <param name="destFileName">Destination file name</param>
-        /// <param name="overWrite">If true: overwrite any existing destination file</param>
-        internal static void Copy(string sourceFileName, string destFileName, bool overWrite = false)
+        /// <param name="overwrite">If true: overwrite any existing destination file</param>
+        internal static void Copy(string sourceFileName, string destFileName, bool overwrite = false)
         {
             string package, path;
             if (SplitZip(sourceFileName, out package, out path))
@@ -203,12 +203,12 @@ namespace Zalmerio.FctTool.Core
                 using (ZipArchive zip = ZipFile.Open(package, ZipArchiveMode.Read))
                 {
                     ZipArchiveEntry file = zip.GetEntry(path);
-                    file.ExtractToFile(destFileName, overWrite);
+                    file.ExtractToFile(destFileName, overwrite);
                 }
             }
             else
             {
-                File.Copy(sourceFileName, destFileName, overWrite);
+                File.Copy(sourceFileName, destFileName, overwrite);
             }
         }
 
