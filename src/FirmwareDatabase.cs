@@ -207,6 +207,12 @@ namespace Zalmerio.FctTool.Core
             else
             {
                 doc.Save(fileName);
+                // Access control lists exist on Windows only; elsewhere the file keeps its mode.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    return;
+                }
+
                 var fSecurity = File.GetAccessControl(fileName);
                 var everyoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 fSecurity.AddAccessRule(new FileSystemAccessRule(everyoneSid, FileSystemRights.Modify, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));

@@ -231,8 +231,8 @@ namespace Zalmerio.FctTool.Core
             //                                      A non-existing file returns the whole file name with directory separators replaced by forward slashes (non-existing server or share returns empty string)
 
             string fullFile = Path.GetFullPath(fileName);
-            // Because empty segments are removed, the UNC prefix and the separators are rebuilt by
-            // hand below.
+            // Because empty segments are removed, the UNC prefix or Unix root and the separators are
+            // rebuilt by hand below.
             string[] tree = fullFile.Split(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, System.StringSplitOptions.RemoveEmptyEntries);
 
             StringBuilder localPath = new StringBuilder();
@@ -243,6 +243,11 @@ namespace Zalmerio.FctTool.Core
             {
                 // Matched UNC prefix
                 localPath.Append("\\\\");
+            }
+            else if (fullFile.StartsWith("/", System.StringComparison.Ordinal))
+            {
+                // Matched Unix root
+                localPath.Append('/');
             }
 
             // The path is walked from the root, and the first prefix that exists as a file marks

@@ -13,7 +13,7 @@ namespace Zalmerio.FctTool.Core.Ant
 
         public Property(MiniAnt owner, String name, String value)
         {
-            if (String.IsNullOrWhiteSpace("name"))
+            if (String.IsNullOrWhiteSpace(name))
                 throw new MiniAntException("Missing property name");
 
             if (value == null)

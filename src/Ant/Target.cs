@@ -30,8 +30,7 @@ namespace Zalmerio.FctTool.Core.Ant
         /// <param name="name">Name of the target.</param>
         internal Target(MiniAnt owner, string name)
         {
-            // The literal "name" is tested here, not the parameter, so this check never throws.
-            if (string.IsNullOrWhiteSpace("name"))
+            if (string.IsNullOrWhiteSpace(name))
             {
                 throw new MiniAntException("Missing property name");
             }
