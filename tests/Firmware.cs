@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Zalmerio.FctTool.Tests
@@ -14,8 +16,11 @@ namespace Zalmerio.FctTool.Tests
         internal static readonly string DatabaseDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "FctTool-Cli", "Firmware");
 
-        internal const string AppContent = "application image 1\n";
-        internal const string AppMD5 = "eee7dc1fb263ec12f3f1006fc493c8bb";
+        /// <summary>
+        /// Four records of upload data, with each byte that the upload escapes.
+        /// </summary>
+        internal static readonly string AppContent = string.Concat(Enumerable.Range(0, 150).Select(i => $"application image {i} \u0003\u0011\u0013\u001B\n"));
+        internal static readonly string AppMD5 = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(AppContent))).Replace("-", string.Empty).ToLowerInvariant();
 
         public Firmware()
         {
