@@ -19,6 +19,7 @@ board_type=("" "10011(3)[1] board one" "10012(4)[2] board two")
 
 settings() {
   echo "FCT_TOOL_ADDRESS=$net.1"
+  echo "FCT_BROADCAST_ADDRESS=$net.255"
   echo "FCT_ABSENT_ADDRESS=$net.99"
   echo "FCT_ABSENT_MAC=02:fc:a0:00:00:99"
   for n in 1 2; do
