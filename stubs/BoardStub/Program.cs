@@ -283,8 +283,13 @@ namespace Zalmerio.FctTool.BoardStub
 
                     data.Write(record, 3, (record[1] << 8) | record[2]);
                 }
-                else if (kind == 0x02 && Checked(stream, Read(stream, 2)))
+                else if (kind == 0x02)
                 {
+                    if (!Checked(stream, Read(stream, 2)))
+                    {
+                        return false;
+                    }
+
                     File.WriteAllBytes(DevicePath(name), data.ToArray());
                     Log(string.Format(CultureInfo.InvariantCulture, "boot: file {0} {1} bytes", name, data.Length));
                     return true;
