@@ -34,12 +34,24 @@ namespace Zalmerio.FctTool.Tests
     <echo level=""warning"">${greeting}</echo>
     <echo file=""${notes}""/>
     <copy file=""${notes}"" tofile=""${out}/single/copy.txt""/>
+    <copy file=""${notes}"" tofile=""bare.txt""/>
     <copy filepropertylist=""${all}"" todir=""${out}/list""/>
     <verifymd5 filepropertylist=""${all}"" todir=""${out}/list""/>
     <property name=""who"" value=""again""/>
     <echo level=""error"">${greeting}</echo>
   </target>");
-            Assert.Equal((0, "a\nb\nhello world\nnote 1\nnote 2\nhello again\n"), Cli.Run("ant", script, "main"));
+            string directory = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(this.Folder);
+            try
+            {
+                Assert.Equal((0, "a\nb\nhello world\nnote 1\nnote 2\nhello again\n"), Cli.Run("ant", script, "main"));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(directory);
+            }
+
+            Assert.Equal("note 1\nnote 2\n", System.IO.File.ReadAllText(Path.Combine(this.Folder, "bare.txt")));
             Assert.Equal("note 1\nnote 2\n", System.IO.File.ReadAllText(Path.Combine(this.Folder, "out/single/copy.txt")));
             Assert.Equal("other\n", System.IO.File.ReadAllText(Path.Combine(this.Folder, "out/list/other.txt")));
 

@@ -14,9 +14,10 @@ namespace Zalmerio.FctTool.Tests
     <echo>board ${dev.SystemName} ${dev.MACAddress} boot ${dev.BootVersion.Major} after ${before}</echo>
     <sysmode to=""${TARGET}"" mode=""${RESTART}""/>
   </target>
+  <property name=""docs.dir"" value=""A:\DOCS""/>
   <target name=""sys.update.docs"" title=""Documents only"">
     <sysmode to=""${TARGET}"" mode=""BOOT""/>
-    <upload filepropertylist=""${docs}"" to=""${TARGET}"" todir=""A:\DOCS""/>
+    <upload filepropertylist=""${docs}"" to=""${TARGET}"" todir=""${docs.dir}""/>
   </target>
   <target name=""sys.update.raw"" title=""Application, board already in BOOT"">
     <upload file=""${app}"" to=""${TARGET}"" tofile=""A:\SYSTEM""/>

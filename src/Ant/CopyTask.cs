@@ -65,7 +65,7 @@ namespace Zalmerio.FctTool.Core.Ant
                 var destinationFilePath = Owner.ExpandProperty(destFile);
                 // The parent folder of the target file is created first, so the copy does not fail
                 // on a path that does not yet exist.
-                Directory.CreateDirectory(Path.GetDirectoryName(destinationFilePath));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destinationFilePath)));
                 ZipDir.Copy(sourceFileProperty.GetLocationFullPath(), destinationFilePath, overwrite: true);
             }
             else

@@ -102,8 +102,8 @@ namespace Zalmerio.FctTool.Core.Ant
         /// <summary>
         /// Each property replaces only its own placeholder, so the result depends on the order of
         /// propertyList. An unknown name is reported only when a "${" is followed by a "}". For
-        /// example, "a${x}b" with no x throws "Property '${x}' not found", while "}${x" passes
-        /// unchanged.
+        /// example, "a${x}b" and "}${x}" with no x throw "Property '${x}' not found", while "}${x"
+        /// passes unchanged.
         /// </summary>
         internal String ExpandProperty(String text)
         {
@@ -111,7 +111,7 @@ namespace Zalmerio.FctTool.Core.Ant
                 text = property.ExpandText(text);
 
             var posPb = text.IndexOf("${", StringComparison.Ordinal);
-            var posPe = text.IndexOf("}", StringComparison.Ordinal);
+            var posPe = text.IndexOf("}", posPb + 1, StringComparison.Ordinal);
 
             if (posPb >= 0 && posPe > posPb)
                 throw new MiniAntException(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Property '{0}' not found", text.Substring(posPb, posPe - posPb + 1)));

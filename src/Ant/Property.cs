@@ -30,8 +30,8 @@ namespace Zalmerio.FctTool.Core.Ant
 
         /// <summary>
         /// isExpanding marks this property as mid-expansion. Meeting its own placeholder again
-        /// while set means a cycle, so it throws. If the nested expansion throws, the flag is never
-        /// reset, and the next use of this property is reported as circular.
+        /// while set means a cycle, so it throws. The flag is reset however the nested expansion
+        /// ends.
         /// </summary>
         public String ExpandText(String text)
         {
@@ -44,13 +44,19 @@ namespace Zalmerio.FctTool.Core.Ant
                     throw new MiniAntException(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Circular dependency in expanding Property '{0}'", Name));
 
                 isExpanding = true;
-                // Expanding the value first lets values refer to other properties. For example,
-                // a="${b}/x" with b="c" turns "${a}" into "c/x".
-                var fileName = Owner.ExpandProperty(Value);
-                var exp = text.Replace(propertyName, fileName);
+                try
+                {
+                    // Expanding the value first lets values refer to other properties. For example,
+                    // a="${b}/x" with b="c" turns "${a}" into "c/x".
+                    var fileName = Owner.ExpandProperty(Value);
+                    var exp = text.Replace(propertyName, fileName);
 
-                isExpanding = false;
-                return exp;
+                    return exp;
+                }
+                finally
+                {
+                    isExpanding = false;
+                }
             }
 
             return text;

@@ -73,25 +73,31 @@ namespace Zalmerio.FctTool.Core.Ant
             }
             var target = new FileUpload(Owner.ClientNotifier);
             target.Open(targetAddressExpanded);
-            foreach (var fileFullPath in sourceFileProperty.GetAllLocationFullPath())
+            try
             {
-                string targetFileFullPath;
-                if (sourceFileProperty is FilePropertyList)
+                foreach (var fileFullPath in sourceFileProperty.GetAllLocationFullPath())
                 {
-                    // Remote paths are not expanded or rooted against the base directory; only the
-                    // local path is.
-                    targetFileFullPath = Path.Combine(targetDirectory, Path.GetFileName(fileFullPath));
+                    string targetFileFullPath;
+                    if (sourceFileProperty is FilePropertyList)
+                    {
+                        // The remote directory is expanded but not rooted against the base
+                        // directory; only the local path is.
+                        targetFileFullPath = Path.Combine(Owner.ExpandProperty(targetDirectory), Path.GetFileName(fileFullPath));
+                    }
+                    else
+                    {
+                        // For a single file, 'tofile' is expanded at each upload, so it follows the
+                        // current property values.
+                        targetFileFullPath = Owner.ExpandProperty(targetFile);
+                    }
+                    target.Upload(fileFullPath, targetFileFullPath);
                 }
-                else
-                {
-                    // For a single file, 'tofile' is expanded at each upload, so it follows the
-                    // current property values.
-                    targetFileFullPath = Owner.ExpandProperty(targetFile);
-                }
-                target.Upload(fileFullPath, targetFileFullPath);
             }
-            // Close runs only when every upload succeeds.
-            target.Close();
+            finally
+            {
+                // The connection is closed whether the uploads succeed or fail.
+                target.Close();
+            }
         }
 
         /// <summary>
