@@ -27,15 +27,21 @@ namespace Zalmerio.FctTool.Core
         }
 
         /// <summary>
-        /// If Open or Upload throws, Close is skipped here and the socket is left to the finalizer.
+        /// If Upload throws, the opened socket is closed before the exception leaves.
         /// </summary>
         internal static void Upload(string fileName, string targetAddress, string targetFile, INotifyStatusToClient notifier)
         {
             FileUpload up = new FileUpload(notifier);
 
             up.Open(targetAddress);
-            up.Upload(fileName, targetFile);
-            up.Close();
+            try
+            {
+                up.Upload(fileName, targetFile);
+            }
+            finally
+            {
+                up.Close();
+            }
         }
 
         internal void Open(string address)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Xml;
 
@@ -77,6 +78,10 @@ namespace Zalmerio.FctTool.Core
             if (!string.IsNullOrWhiteSpace(cdiPath))
             {
                 CdiContent = ZipDir.ReadXml(cdiPath);
+            }
+            else
+            {
+                throw new FctToolException(string.Format(CultureInfo.InvariantCulture, "Missing cdi file into firmware archive {0}.", FileName));
             }
 
             ReadCdiFile();

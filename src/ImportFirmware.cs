@@ -85,7 +85,7 @@ namespace Zalmerio.FctTool.Core
             }
             catch (FctToolException ex)
             {
-                PrintMessage(string.Format(CultureInfo.InvariantCulture, ex.Message));
+                PrintMessage(ex.Message);
             }
         }
     }

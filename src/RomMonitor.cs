@@ -178,6 +178,7 @@ namespace Zalmerio.FctTool.Core
               return true;
             }
 
+            state = byteRead == 'M' ? 1 : 0;
             break;
         }
       }
@@ -291,6 +292,7 @@ namespace Zalmerio.FctTool.Core
               continue;
             }
 
+            st = byteRead == 'M' ? 1 : 0;
             break;
         }
 

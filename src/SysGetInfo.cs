@@ -24,7 +24,8 @@ namespace Zalmerio.FctTool.Core
             }
             catch
             {
-                // ignored
+                // A partly read info is dropped.
+                info = null;
             }
         }
 

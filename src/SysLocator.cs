@@ -341,7 +341,7 @@ namespace Zalmerio.FctTool.Core
                 }
             }
             else
-            if (searchSource != null && it == null)
+            if (searchSource != null && it == null && targetDatabase.Count == 0)
             {
                 notifier.PrintMessage($"Local interface '{searchSource}' not found");
             }
@@ -647,7 +647,9 @@ namespace Zalmerio.FctTool.Core
                 }
                 catch
                 {
-                    // ignored
+                    // A value that is not an address names no local interface.
+                    notifier.PrintMessage($"Local interface '{localInterface}' not found.");
+                    return null;
                 }
             }
 
@@ -764,9 +766,10 @@ namespace Zalmerio.FctTool.Core
                     return null;
                 }
 
-                // The stored LocalAddress must parse as an IP, or this throws.
+                // The stored LocalAddress must parse as an IP, or this throws. A target whose
+                // interface is no longer listed is not returned.
                 it = FindInterface(IPAddress.Parse(targetdesc[0].LocalAddress), itfs, notifier);
-                return targetdesc[0];
+                return it != null ? targetdesc[0] : null;
             }
 
             return null;

@@ -92,17 +92,24 @@ namespace Zalmerio.FctTool.Core
             }
 
             mode = "RUN";
-            NetworkStream stream = client.GetStream();
-            var monitor = new RomMonitor(stream, notifier);
-            stream.ReadTimeout = 2000;
-            Thread.Sleep(50);
-            monitor.Send("sysinfo\r");
-            Thread.Sleep(500);
-            stream.WriteByte(0x82);
-            Thread.Sleep(100);
-            monitor.Send("y");
-            Thread.Sleep(100);
-            client.Close();
+            try
+            {
+              NetworkStream stream = client.GetStream();
+              var monitor = new RomMonitor(stream, notifier);
+              stream.ReadTimeout = 2000;
+              Thread.Sleep(50);
+              monitor.Send("sysinfo\r");
+              Thread.Sleep(500);
+              stream.WriteByte(0x82);
+              Thread.Sleep(100);
+              monitor.Send("y");
+              Thread.Sleep(100);
+            }
+            finally
+            {
+              client.Close();
+            }
+
             client = null;
             Thread.Sleep(500);
           }

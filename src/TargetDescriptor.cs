@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Security;
 
 namespace Zalmerio.FctTool.Core
 {
@@ -112,18 +113,21 @@ namespace Zalmerio.FctTool.Core
             // characters "\n" also becomes a real newline. A null field removes its placeholder,
             // e.g. a null Error turns "Error: {error}" into "Error: ".
             string template = GetTextTemplate();
+            // The XML style escapes the text fields, so markup in a device's name, type or error
+            // keeps the document well formed.
+            Func<string, string> field = ReferenceEquals(template, XmlTemplate) ? SecurityElement.Escape : (Func<string, string>)(text => text);
 
             //c.f. https://stackoverflow.com/questions/13614782/named-index-in-string-format
             return template
-                .Replace("{name}", Name)
+                .Replace("{name}", field(Name))
                 .Replace("{address}", Address)
                 .Replace("{macaddress}", MacAddress)
                 .Replace("{serialnumber}", SerialNumber.ToString())
                 .Replace("{hwrevision}", HWRevision.ToString())
                 .Replace("{switch}", Switch.ToString())
                 .Replace("{interface}", LocalAddress)
-                .Replace("{type}", Type)
-                .Replace("{error}", Error)
+                .Replace("{type}", field(Type))
+                .Replace("{error}", field(Error))
                 .Replace("\\r", "\r")
                 .Replace("\\n", "\n")
                 .Replace("\\t", "\t");
@@ -141,8 +145,8 @@ namespace Zalmerio.FctTool.Core
             string template = ParentDatabase.ParentToolCore.Settings.GetStringSetting("--template", null);
             string style = ParentDatabase.ParentToolCore.Settings.GetStringSetting("--style", null);
 
-            // return default template if not setted
-            if (template == null && style == null) return CompactTemplate;
+            // return default template if not setted, or set to blank without a style
+            if (string.IsNullOrWhiteSpace(template) && style == null) return CompactTemplate;
 
             // explicit template must be used, override style
             if (!string.IsNullOrWhiteSpace(template)) return template;

@@ -374,10 +374,10 @@ namespace Zalmerio.FctTool.Core
                 ++argIndex;
             }
 
-            this.allSettings.Add("ARGUMENT", new SettingInfo("ARGUMENT", this.parseArguments.GetValue(string.Empty)));
+            this.allSettings.Add("ARGUMENT", new SettingInfo("ARGUMENT", this.parseArguments.GetValueByIndex(string.Empty, 1)));
             // The count also excludes the command word, so the example above gives ARGUMENT.COUNT
-            // = 2.
-            this.allSettings.Add("ARGUMENT.COUNT", new SettingInfo("ARGUMENT.COUNT", this.parseArguments.GetValueCount(string.Empty) - 1));
+            // = 2, and 0 when there is no command word.
+            this.allSettings.Add("ARGUMENT.COUNT", new SettingInfo("ARGUMENT.COUNT", Math.Max(0, this.parseArguments.GetValueCount(string.Empty) - 1)));
 
             return true;
         }
@@ -433,9 +433,10 @@ namespace Zalmerio.FctTool.Core
 
                     // Add a count property
                     string idCount = string.Format(CultureInfo.InvariantCulture, "{0}.COUNT", sId);
-                    // The count entry is added even for absent options, so a later "NAME.COUNT"
-                    // lookup finds a stored value instead of reparsing.
-                    this.allSettings.Add(idCount, new SettingInfo(idCount, this.parseArguments.GetValueCount(sId)));
+                    // The count entry is stored even for absent options, so a later "NAME.COUNT"
+                    // lookup finds a stored value instead of reparsing; a child lookup has stored
+                    // it already when the base name comes later.
+                    this.allSettings[idCount] = new SettingInfo(idCount, this.parseArguments.GetValueCount(sId));
 
                     // Try again to find the key
                     this.allSettings.TryGetValue(settingId, out result);
@@ -471,9 +472,9 @@ namespace Zalmerio.FctTool.Core
             SettingInfo setting = GetSettingInfo(settingId);
             if (null != setting)
             {
-                // Returns null, not the default, when a setting exists but holds a non-string
-                // value, such as the boolean false stored for an absent option.
-                return setting.Value as string;
+                // Returns the default when a setting exists but holds a non-string value, such as
+                // the boolean false stored for an absent option.
+                return setting.Value as string ?? defaultValue;
             }
 
             return defaultValue;

@@ -294,10 +294,10 @@ namespace Zalmerio.FctTool.Core
 
                   byte tlvType;
                   byte tlvLen = 0;
-                  for (int iPos = 27; iPos < received; iPos += tlvLen)
+                  for (int iPos = 27; iPos + 1 < received; iPos += tlvLen)
                   {
-                    tlvType = (byte)BitConverter.ToChar(buffer, iPos++);
-                    tlvLen = (byte)BitConverter.ToChar(buffer, iPos++);
+                    tlvType = buffer[iPos++];
+                    tlvLen = buffer[iPos++];
                     if (iPos + tlvLen > received)
                     {
                       continue;
@@ -385,10 +385,10 @@ namespace Zalmerio.FctTool.Core
                   byte tlvLen = 0;
                   byte[] tlvValue = new byte[4];
                   IPAddress addr;
-                  for (int iPos = 27; iPos < received; iPos += tlvLen)
+                  for (int iPos = 27; iPos + 1 < received; iPos += tlvLen)
                   {
-                    tlvType = (byte)BitConverter.ToChar(buffer, iPos++);
-                    tlvLen = (byte)BitConverter.ToChar(buffer, iPos++);
+                    tlvType = buffer[iPos++];
+                    tlvLen = buffer[iPos++];
                     if (iPos + tlvLen > received)
                     {
                       continue;

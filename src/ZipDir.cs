@@ -153,7 +153,7 @@ namespace Zalmerio.FctTool.Core
                     using (StreamReader fileReader = new StreamReader(file.Open()))
                     {
                         XmlDocument xml = new XmlDocument();
-                        xml.Load(file.Open());
+                        xml.Load(fileReader.BaseStream);
                         return xml;
                     }
                 }
@@ -180,7 +180,16 @@ namespace Zalmerio.FctTool.Core
                     // The extracted copy is a new temp file that the caller owns and must delete;
                     // for unpacked input the original name is returned and must not be deleted.
                     string tempFile = Path.GetTempFileName();
-                    file.ExtractToFile(tempFile, true);
+                    try
+                    {
+                        file.ExtractToFile(tempFile, true);
+                    }
+                    catch
+                    {
+                        // A missing entry or a failed extraction leaves no temp file behind.
+                        File.Delete(tempFile);
+                        throw;
+                    }
 
                     return tempFile;
                 }

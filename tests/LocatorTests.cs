@@ -1,5 +1,8 @@
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using Xunit;
 using Zalmerio.FctTool.Core;
 
@@ -82,6 +85,52 @@ namespace Zalmerio.FctTool.Tests
 
             Assert.EndsWith("successfull configured\n", Cli.Run("ifconfig", Address2, "--dhcp").Output);
             Assert.EndsWith("dhcp=1", LastLog(2));
+        }
+
+        [Fact]
+        public void StoredTargetOnAnInterfaceNoLongerListedIsNotUsed()
+        {
+            string absent = Board.Setting("ABSENT_ADDRESS");
+            var core = new ToolCore();
+            var messages = new List<string>();
+            core.MessageTriggerEvent += (sender, e) => messages.Add(e.Message);
+            core.Targets.Add(new TargetDescriptor { Address = Address1, MacAddress = Mac1, LocalAddress = absent });
+
+            Assert.Equal(0, core.Run(new[] { "ifconfig", Address1, "--dhcp" }));
+            Assert.Equal(new[] { $"Local interface '{absent}' not found." }, messages.ToArray());
+        }
+
+        [Fact]
+        public void RepliesEndingInAnEmptyFieldAreRead()
+        {
+            var udp = new UdpInterface(IPAddress.Loopback, IPAddress.Parse("255.0.0.0"));
+            using (var board = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                byte[] type = System.Text.Encoding.ASCII.GetBytes("10019(9)[3] board nine");
+                var discover = Reply(udp, board, 1, new byte[] { 2, 1, (byte)'N', 3, (byte)type.Length }.Concat(type).ToArray());
+                Assert.Equal(("N", 10019), (discover.Name, discover.SerialNumber));
+                Assert.Equal("10.0.0.9", Reply(udp, board, 2, new byte[] { 5, 4, 10, 0, 0, 9 }).IPAddress);
+            }
+
+            udp.Close();
+        }
+
+        /// <summary>
+        /// Sends a board's reply with the given fields and an empty field at its end.
+        /// </summary>
+        private static TargetDescriptor Reply(UdpInterface udp, UdpClient board, byte method, byte[] fields)
+        {
+            var header = new byte[] { 0, 2, 127, 0, 0, 1, 0x45, 0x78, 0, 1, 2, 0, 0, 0, 0, 9, 0, 0, 0xC0, 0x01, 1, 0, 1, 0, 1, 0, method };
+            byte[] reply = header.Concat(fields).Concat(new byte[] { 9, 0 }).ToArray();
+            board.Send(reply, reply.Length, new IPEndPoint(IPAddress.Loopback, 0x4578));
+
+            var watch = Stopwatch.StartNew();
+            TargetDescriptor target = null;
+            while (watch.ElapsedMilliseconds < 2000 && !udp.Receive(out target, out _))
+            {
+            }
+
+            return target;
         }
 
         [Fact]

@@ -43,12 +43,15 @@ namespace Zalmerio.FctTool.Tests
             var core = new ToolCore();
             core.Run(new[] { "Bogus", "a", "b", "--From", "x", "y", "--flag" });
             Assert.Equal("Bogus", core.GetSettingInfo("COMMAND").Value);
+            Assert.Equal("a", core.GetSettingInfo("ARGUMENT").Value);
             Assert.Equal(2, core.GetSettingInfo("ARGUMENT.COUNT").Value);
             Assert.Equal("b", core.GetSettingInfo("ARGUMENT[1]").Value);
             Assert.Equal("y", core.GetSettingInfo("--FROM[1]").Value);
             Assert.Equal(2, core.GetSettingInfo("--from.COUNT").Value);
             Assert.Equal(true, core.GetSettingInfo("--FLAG").Value);
+            Assert.Null(core.GetSettingInfo("--ABSENT[0]"));
             Assert.Equal(false, core.GetSettingInfo("--ABSENT").Value);
+            Assert.Equal("default", core.Settings.GetStringSetting("--ABSENT", "default"));
             Assert.Null(core.GetSettingInfo("--FROM[2]"));
         }
     }
