@@ -47,7 +47,7 @@ namespace Zalmerio.FctTool.Core
         internal void Open(string address)
         {
             // The port defaults to 1025 when the address does not carry one.
-            TcpUtils.SplitAddress(address, 1025, out targetAddress, out int port);
+            TcpUtils.SplitAddress(address, TargetConstants.DebugPort, out targetAddress, out int port);
 
             try
             {

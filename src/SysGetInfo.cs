@@ -16,7 +16,7 @@ namespace Zalmerio.FctTool.Core
         internal static void ReadInfo(string targetAddress, out TargetInfo info, INotifyStatusToClient notifier)
         {
             info = null;
-            TcpUtils.SplitAddress(targetAddress, 1025, out string address, out int port);
+            TcpUtils.SplitAddress(targetAddress, TargetConstants.DebugPort, out string address, out int port);
 
             try
             {
@@ -35,7 +35,7 @@ namespace Zalmerio.FctTool.Core
             TcpClient ser;
             try
             {
-                ser = new TcpClient(address, 1025);
+                ser = new TcpClient(address, TargetConstants.DebugPort);
             }
             catch (ArgumentNullException)
             {

@@ -205,7 +205,7 @@ namespace Zalmerio.FctTool.Core
                                     Device = target
                                 };
                                 deviceInfo.Add(connData.SocketItem);
-                                connData.SocketItem.BeginConnect(targetReceived.AddressRaw, 1025, ConnectedToBootPortCallback, connData);
+                                connData.SocketItem.BeginConnect(targetReceived.AddressRaw, TargetConstants.DebugPort, ConnectedToBootPortCallback, connData);
                                 break;
                             }
                         }

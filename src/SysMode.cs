@@ -23,9 +23,9 @@ namespace Zalmerio.FctTool.Core
     {
       int port;
       string host;
-      string mode = "unknown";
+      string mode = TargetConstants.TargetModeUnknown;
 
-      TcpUtils.SplitAddress(targetAddress, 1025, out host, out port);
+      TcpUtils.SplitAddress(targetAddress, TargetConstants.DebugPort, out host, out port);
 
       TcpClient client = null;
       switch (requestedMode.ToUpperInvariant())
@@ -33,7 +33,7 @@ namespace Zalmerio.FctTool.Core
         case "":
           try
           {
-            client = new TcpClient(host, 1026);
+            client = new TcpClient(host, TargetConstants.ApplicationPort);
           }
           catch
           {
@@ -44,7 +44,7 @@ namespace Zalmerio.FctTool.Core
           {
             try
             {
-              client = new TcpClient(host, 1025);
+              client = new TcpClient(host, TargetConstants.DebugPort);
             }
             catch
             {
@@ -53,20 +53,20 @@ namespace Zalmerio.FctTool.Core
 
             if (client != null)
             {
-              mode = "BOOT";
+              mode = TargetConstants.TargetModeBoot;
             }
           }
           else
           {
-            mode = "RUN";
+            mode = TargetConstants.TargetModeRun;
           }
 
           break;
 
-        case "BOOT":
+        case TargetConstants.TargetModeBoot:
           try
           {
-            client = new TcpClient(host, 1025);
+            client = new TcpClient(host, TargetConstants.DebugPort);
           }
           catch
           {
@@ -78,7 +78,7 @@ namespace Zalmerio.FctTool.Core
             notifier.PrintMessage(string.Format("system '{0}' stopping...", host), null);
             try
             {
-              client = new TcpClient(host, 1026);
+              client = new TcpClient(host, TargetConstants.ApplicationPort);
             }
             catch (ArgumentNullException)
             {
@@ -91,7 +91,7 @@ namespace Zalmerio.FctTool.Core
               throw;
             }
 
-            mode = "RUN";
+            mode = TargetConstants.TargetModeRun;
             try
             {
               NetworkStream stream = client.GetStream();
@@ -115,15 +115,15 @@ namespace Zalmerio.FctTool.Core
           }
           else
           {
-            mode = "BOOT";
+            mode = TargetConstants.TargetModeBoot;
           }
 
           break;
 
-        case "RUN":
+        case TargetConstants.TargetModeRun:
           try
           {
-            client = new TcpClient(host, 1026);
+            client = new TcpClient(host, TargetConstants.ApplicationPort);
           }
           catch
           {
@@ -135,7 +135,7 @@ namespace Zalmerio.FctTool.Core
             notifier.PrintMessage(string.Format("system '{0}' starting...", host), null);
             try
             {
-              client = new TcpClient(host, 1025);
+              client = new TcpClient(host, TargetConstants.DebugPort);
             }
             catch (ArgumentNullException)
             {
@@ -148,7 +148,7 @@ namespace Zalmerio.FctTool.Core
               throw;
             }
 
-            mode = "BOOT";
+            mode = TargetConstants.TargetModeBoot;
             NetworkStream stream = client.GetStream();
             var monitor = new RomMonitor(stream, notifier);
             stream.ReadTimeout = 2000;
@@ -159,7 +159,7 @@ namespace Zalmerio.FctTool.Core
               client.Close();
               try
               {
-                client = new TcpClient(host, 1026);
+                client = new TcpClient(host, TargetConstants.ApplicationPort);
               }
               catch
               {
@@ -168,7 +168,7 @@ namespace Zalmerio.FctTool.Core
           }
           else
           {
-            mode = "RUN";
+            mode = TargetConstants.TargetModeRun;
           }
 
           break;

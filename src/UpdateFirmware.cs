@@ -142,7 +142,7 @@ namespace Zalmerio.FctTool.Core
                 myMiniAnt.AddProperty("TARGET", this.targetAddress);
                 // The script sees RESTART as "RUN" by default, or as an empty string when
                 // --NORESTART is given.
-                myMiniAnt.AddProperty("RESTART", this.targetNoRestart ? string.Empty : "RUN");
+                myMiniAnt.AddProperty("RESTART", this.targetNoRestart ? string.Empty : TargetConstants.TargetModeRun);
 
                 if (!string.IsNullOrWhiteSpace(this.firmwareId))
                 {
