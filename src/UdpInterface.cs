@@ -58,8 +58,8 @@ namespace Zalmerio.FctTool.Core
       // Prepare xmit buffer
       dataToSend = new byte[27];
       Buffer.BlockCopy(clientAddress, 0, dataToSend, 8, 8);
-      Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)UcpMethodIdentify)), 0, dataToSend, 16, 2);
-      Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(unchecked((short)UdapTypeUcp))), 0, dataToSend, 18, 2);
+      Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(UcpMethodIdentify)), 0, dataToSend, 16, 2);
+      Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(UdapTypeUcp)), 0, dataToSend, 18, 2);
       dataToSend[20] = 1;
       Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(UapClassUcp)), 0, dataToSend, 21, 4);
     }
@@ -140,9 +140,9 @@ namespace Zalmerio.FctTool.Core
       }
 
       byte[] broadBytes = new byte[addrBytes.Length];
-      for (int iGet = 0; iGet < broadBytes.Length; iGet++)
+      for (int i = 0; i < broadBytes.Length; i++)
       {
-        broadBytes[iGet] = (byte)(addrBytes[iGet] | (maskBytes[iGet] ^ 0xFF));
+        broadBytes[i] = (byte)(addrBytes[i] | (maskBytes[i] ^ 0xFF));
       }
 
       broadcast = new IPAddress(broadBytes);
@@ -281,7 +281,7 @@ namespace Zalmerio.FctTool.Core
         if (received > 26 && (buffer[0] & 1) == 0)
         {
           if (Equals(clientAddress, buffer, 8)
-            && (IPAddress.NetworkToHostOrder(BitConverter.ToInt16(buffer, 18)) == unchecked((short)UdapTypeUcp))
+            && (IPAddress.NetworkToHostOrder(BitConverter.ToInt16(buffer, 18)) == UdapTypeUcp)
             && (IPAddress.NetworkToHostOrder(BitConverter.ToInt32(buffer, 21)) == UapClassUcp))
           {
             short method = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(buffer, 25));
@@ -488,7 +488,7 @@ namespace Zalmerio.FctTool.Core
           return false;
         }
 
-        if ((rcvData[0] & 1) == 0 && Equals(clientAddress, rcvData, 8) && IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rcvData, 18)) == unchecked((short)UdapTypeUcp) && IPAddress.NetworkToHostOrder(BitConverter.ToInt32(rcvData, 21)) == UapClassUcp && IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rcvData, 25)) == UcpMethodSetIp)
+        if ((rcvData[0] & 1) == 0 && Equals(clientAddress, rcvData, 8) && IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rcvData, 18)) == UdapTypeUcp && IPAddress.NetworkToHostOrder(BitConverter.ToInt32(rcvData, 21)) == UapClassUcp && IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rcvData, 25)) == UcpMethodSetIp)
         {
           return true;
         }
@@ -531,7 +531,7 @@ namespace Zalmerio.FctTool.Core
           return false;
         }
 
-        if ((rcvData[0] & 1) == 0 && Equals(clientAddress, rcvData, 8) && IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rcvData, 18)) == unchecked((short)UdapTypeUcp) && IPAddress.NetworkToHostOrder(BitConverter.ToInt32(rcvData, 21)) == UapClassUcp && IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rcvData, 25)) == UcpMethodIdentify)
+        if ((rcvData[0] & 1) == 0 && Equals(clientAddress, rcvData, 8) && IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rcvData, 18)) == UdapTypeUcp && IPAddress.NetworkToHostOrder(BitConverter.ToInt32(rcvData, 21)) == UapClassUcp && IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rcvData, 25)) == UcpMethodIdentify)
         {
           return true;
         }
