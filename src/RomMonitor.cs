@@ -367,26 +367,26 @@ namespace Zalmerio.FctTool.Core
       }
 
       // Checks the monitor version format
-      string valor;
-      Command("v\r", out valor);
-      if (valor.Split('.').Length < 3)
+      string monitorVersion;
+      Command("v\r", out monitorVersion);
+      if (monitorVersion.Split('.').Length < 3)
       {
-        error = "wrong monitor version format: " + valor;
+        error = "wrong monitor version format: " + monitorVersion;
         firmData.Close();
         SetDefaultSetting();
         return 5;
       }
 
       // Generates temporary filename
-      string temporal;
+      string tempFileName;
       int extPos = endFilename.LastIndexOf('.');
       if (extPos > 0)
       {
-        temporal = endFilename.Substring(0, extPos) + ".tmp";
+        tempFileName = endFilename.Substring(0, extPos) + ".tmp";
       }
       else
       {
-        temporal = endFilename + ".tmp";
+        tempFileName = endFilename + ".tmp";
       }
 
       // Sends TFTP first package
@@ -394,7 +394,7 @@ namespace Zalmerio.FctTool.Core
       Send("lf\r");
 
       var datagram = new byte[1500];
-      var fileTemp = Encoding.ASCII.GetBytes(temporal);
+      var fileTemp = Encoding.ASCII.GetBytes(tempFileName);
       int pkLen = 3 + fileTemp.Length;
       datagram[0] = (byte)pkLen;
       datagram[1] = 0x82;
@@ -418,26 +418,26 @@ namespace Zalmerio.FctTool.Core
       int bytes = fwData.Length;
       while (bytes > 0)
       {
-        int spooler;
+        int chunkLength;
         if (bytes > datagramLength)
         {
-          spooler = datagramLength;
+          chunkLength = datagramLength;
         }
         else
         {
-          spooler = bytes;
+          chunkLength = bytes;
         }
 
         try
         {
-          spooler = firmData.Read(datagram, 6, spooler);
+          chunkLength = firmData.Read(datagram, 6, chunkLength);
         }
         catch
         {
-          spooler = 0;
+          chunkLength = 0;
         }
 
-        if (spooler <= 0)
+        if (chunkLength <= 0)
         {
           firmData.Close();
           error = "error reading file " + fileName;
@@ -445,11 +445,11 @@ namespace Zalmerio.FctTool.Core
           return 8;
         }
 
-        pkLen = spooler + 3;
+        pkLen = chunkLength + 3;
         datagram[1] = (byte)(pkLen >> 8);
         datagram[2] = (byte)(pkLen & 0xFF);
-        datagram[4] = (byte)(spooler >> 8);
-        datagram[5] = (byte)(spooler & 0xFF);
+        datagram[4] = (byte)(chunkLength >> 8);
+        datagram[5] = (byte)(chunkLength & 0xFF);
         datagram[pkLen + 3] = CalculateChecksum(datagram, 3, pkLen);
 
         if (!SendData(datagram, pkLen + 4) || !WaitAck(out error))
@@ -462,7 +462,7 @@ namespace Zalmerio.FctTool.Core
 
         clientNotifier.SetProgress(0, ProgressTriggerType.Change, fwData.Length - bytes);
 
-        bytes -= spooler;
+        bytes -= chunkLength;
       }
 
       firmData.Close();
@@ -488,10 +488,10 @@ namespace Zalmerio.FctTool.Core
 
       // Deletes the existing file, then renames the temporary file to the final name
       Command(string.Format("dos del {0}\r", endFilename), out error);
-      Command(string.Format("dos ren {0} {1}\r", temporal, endFilename), out error);
+      Command(string.Format("dos ren {0} {1}\r", tempFileName, endFilename), out error);
       if (error.Length > 4 && error[0] == '!' && error[4] == '!')
       {
-        error = string.Format("Error renaming {0}: {1}", temporal, error);
+        error = string.Format("Error renaming {0}: {1}", tempFileName, error);
         SetDefaultSetting();
         return 11;
       }

@@ -32,10 +32,10 @@ namespace Zalmerio.FctTool.Core
         private static bool ReadFromBoot(string address, out TargetInfo info, INotifyStatusToClient notifier)
         {
             info = null;
-            TcpClient ser;
+            TcpClient client;
             try
             {
-                ser = new TcpClient(address, TargetConstants.DebugPort);
+                client = new TcpClient(address, TargetConstants.DebugPort);
             }
             catch (ArgumentNullException)
             {
@@ -47,15 +47,15 @@ namespace Zalmerio.FctTool.Core
                 notifier.PrintError(ex.Message, null);
                 throw;
             }
-            NetworkStream strm = ser.GetStream();
-            RomMonitor monSrv = new RomMonitor(strm, notifier);
+            NetworkStream stream = client.GetStream();
+            RomMonitor monitor = new RomMonitor(stream, notifier);
 
             // The 2000 ms read timeout also bounds the draining of stale input and the command
             // reply.
-            strm.ReadTimeout = 2000;
-            monSrv.EmptyChannel();
+            stream.ReadTimeout = 2000;
+            monitor.EmptyChannel();
 
-            monSrv.Command("cinfo\r", out string answer);
+            monitor.Command("cinfo\r", out string answer);
             // Splitting on ':' and CR makes labels and values alternate after a leading element,
             // e.g. "cinfo\rA:1\rB:2" gives ["cinfo","A","1","B","2"]. A value holding a colon
             // would shift the pairs, and the MAC comes with dashes for that reason.
@@ -63,7 +63,7 @@ namespace Zalmerio.FctTool.Core
             // Fewer than three parts means not even one label/value pair.
             if (lines.Length < 3)
             {
-                ser.Close();
+                client.Close();
                 notifier.PrintError($"Invalid response from boot '{address}'.", null);
                 throw new FctToolException("Invalid response");
             }
@@ -140,7 +140,7 @@ namespace Zalmerio.FctTool.Core
                 }
             }
 
-            ser.Close();
+            client.Close();
             return true;
         }
     }
