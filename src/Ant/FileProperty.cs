@@ -60,8 +60,8 @@ namespace Zalmerio.FctTool.Core.Ant
         /// <returns>Property string after expansion.</returns>
         public virtual string ExpandText(string text)
         {
-            var fileProperty = string.Format(CultureInfo.InvariantCulture, "${{{0}}}", Name);
-            if (text.Contains(fileProperty))
+            var placeholder = string.Format(CultureInfo.InvariantCulture, "${{{0}}}", Name);
+            if (text.Contains(placeholder))
             {
                 // The flag is set only while this property's location is being expanded, which
                 // detects a location that refers back to itself.
@@ -70,8 +70,8 @@ namespace Zalmerio.FctTool.Core.Ant
                     throw new MiniAntException(string.Format(CultureInfo.InvariantCulture, "Circular dependency in expanding FileProperty '{0}'", Name));
                 }
                 isExpanding = true;
-                var locationFullPath = Owner.ExpandProperty(Location);
-                var result = text.Replace(fileProperty, locationFullPath);
+                var expandedLocation = Owner.ExpandProperty(Location);
+                var result = text.Replace(placeholder, expandedLocation);
                 // If expansion throws, the flag stays set and later expansions of this property
                 // report a cycle.
                 isExpanding = false;

@@ -50,8 +50,8 @@ namespace Zalmerio.FctTool.Core.Ant
         /// <returns>Property string after expansion.</returns>
         public override string ExpandText(string text)
         {
-            var fileProperty = string.Format(CultureInfo.InvariantCulture, "${{{0}}}", Name);
-            if (text.Contains(fileProperty))
+            var placeholder = string.Format(CultureInfo.InvariantCulture, "${{{0}}}", Name);
+            if (text.Contains(placeholder))
             {
                 // This flag is separate from the base class flag, because this override never sets
                 // or reads that one.
@@ -62,20 +62,20 @@ namespace Zalmerio.FctTool.Core.Ant
                 isExpanding = true;
                 // References expand to a bracketed list; with items "a" and "b" the result is "[a,
                 // b]", and an empty list gives "[]".
-                StringBuilder locationFullPath = new StringBuilder("[");
+                StringBuilder locationList = new StringBuilder("[");
                 foreach (var item in fileProperties)
                 {
-                    locationFullPath.Append(Owner.ExpandProperty(item.Location));
-                    locationFullPath.Append(", ");
+                    locationList.Append(Owner.ExpandProperty(item.Location));
+                    locationList.Append(", ");
                 }
                 // This removes the trailing ", " only when at least one item was appended; "["
                 // alone is shorter than 2.
-                if (locationFullPath.Length > 2)
+                if (locationList.Length > 2)
                 {
-                    locationFullPath.Length -= 2;
+                    locationList.Length -= 2;
                 }
-                locationFullPath.Append("]");
-                var result = text.Replace(fileProperty, locationFullPath.ToString());
+                locationList.Append("]");
+                var result = text.Replace(placeholder, locationList.ToString());
                 isExpanding = false;
                 return result;
             }

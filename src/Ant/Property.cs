@@ -36,9 +36,9 @@ namespace Zalmerio.FctTool.Core.Ant
         public String ExpandText(String text)
         {
             //Handle circular dependency error in this place
-            var propertyName = string.Format(CultureInfo.InvariantCulture, "${{{0}}}", Name);
+            var placeholder = string.Format(CultureInfo.InvariantCulture, "${{{0}}}", Name);
 
-            if (text.Contains(propertyName))
+            if (text.Contains(placeholder))
             {
                 if (isExpanding)
                     throw new MiniAntException(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Circular dependency in expanding Property '{0}'", Name));
@@ -48,10 +48,7 @@ namespace Zalmerio.FctTool.Core.Ant
                 {
                     // Expanding the value first lets values refer to other properties. For example,
                     // a="${b}/x" with b="c" turns "${a}" into "c/x".
-                    var fileName = Owner.ExpandProperty(Value);
-                    var exp = text.Replace(propertyName, fileName);
-
-                    return exp;
+                    return text.Replace(placeholder, Owner.ExpandProperty(Value));
                 }
                 finally
                 {

@@ -42,9 +42,7 @@ namespace Zalmerio.FctTool.Core.Ant
         {
             var target = Owner.ExpandProperty(targetAddress);
             var property = Owner.ExpandProperty(propertyName);
-            TargetInfo info = new TargetInfo();
-            // The info is filled in by ReadInfo; the instance created above is replaced through
-            // the out parameter.
+            TargetInfo info;
             SysGetInfo.ReadInfo(target, out info, Owner.ClientNotifier);
             foreach (var key in info.Keys)
             {

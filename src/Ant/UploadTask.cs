@@ -71,8 +71,8 @@ namespace Zalmerio.FctTool.Core.Ant
                 Owner.PrintError(message, "TARGET");
                 throw new MiniAntException(message);
             }
-            var target = new FileUpload(Owner.ClientNotifier);
-            target.Open(targetAddressExpanded);
+            var uploader = new FileUpload(Owner.ClientNotifier);
+            uploader.Open(targetAddressExpanded);
             try
             {
                 foreach (var fileFullPath in sourceFileProperty.GetAllLocationFullPath())
@@ -90,13 +90,13 @@ namespace Zalmerio.FctTool.Core.Ant
                         // current property values.
                         targetFileFullPath = Owner.ExpandProperty(targetFile);
                     }
-                    target.Upload(fileFullPath, targetFileFullPath);
+                    uploader.Upload(fileFullPath, targetFileFullPath);
                 }
             }
             finally
             {
                 // The connection is closed whether the uploads succeed or fail.
-                target.Close();
+                uploader.Close();
             }
         }
 
