@@ -38,10 +38,10 @@ namespace Zalmerio.FctTool.Core
         internal static void Scan(TargetDatabase targetDatabase, int searchTimeout, string searchSource,
             string fromIP, string toIP, string subnetBroadcast, string stopCondition, INotifyStatusToClient notifier)
         {
-            // fromIPi holds the subnet broadcast in direct mode and the first probed address in ip
-            // mode.
-            IPAddress fromIPi = null;
-            IPAddress toIPi = null;
+            // fromAddress holds the subnet broadcast in direct mode and the first probed address in
+            // ip mode.
+            IPAddress fromAddress = null;
+            IPAddress toAddress = null;
 
             var broadcastType = BroadcastType.limited;
 
@@ -52,7 +52,7 @@ namespace Zalmerio.FctTool.Core
                     broadcastType = BroadcastType.directAuto;
                 else
                 {
-                    if (!IPAddress.TryParse(subnetBroadcast, out fromIPi))
+                    if (!IPAddress.TryParse(subnetBroadcast, out fromAddress))
                     {
                         notifier.PrintMessage(string.Format("Mask {0} is not a valid ip address", subnetBroadcast));
                         return;
@@ -66,7 +66,7 @@ namespace Zalmerio.FctTool.Core
             {
                 if (!string.IsNullOrWhiteSpace(fromIP))
                 {
-                    if (!IPAddress.TryParse(fromIP, out fromIPi))
+                    if (!IPAddress.TryParse(fromIP, out fromAddress))
                     {
                         notifier.PrintMessage(string.Format("{0} is not a valid ip address", fromIP));
                         return;
@@ -76,7 +76,7 @@ namespace Zalmerio.FctTool.Core
 
                 if (!string.IsNullOrWhiteSpace(toIP))
                 {
-                    if (!IPAddress.TryParse(toIP, out toIPi))
+                    if (!IPAddress.TryParse(toIP, out toAddress))
                     {
                         notifier.PrintMessage(string.Format("{0} is not a valid ip address", toIP));
                         return;
@@ -116,7 +116,7 @@ namespace Zalmerio.FctTool.Core
                         break;
 
                     case BroadcastType.direct:
-                        it.SendDiscover(fromIPi);
+                        it.SendDiscover(fromAddress);
                         break;
 
                     case BroadcastType.directAuto:
@@ -127,17 +127,17 @@ namespace Zalmerio.FctTool.Core
 
                         byte[] ipTemp = new byte[3];
                         byte fromIPEnd;
-                        if (fromIPi != null)
+                        if (fromAddress != null)
                         {
-                            ipTemp = fromIPi.GetAddressBytes();
+                            ipTemp = fromAddress.GetAddressBytes();
                             fromIPEnd = ipTemp[3];
                         }
                         else fromIPEnd = 0;
 
                         byte toIPEnd;
-                        if (toIPi != null)
+                        if (toAddress != null)
                         {
-                            ipTemp = toIPi.GetAddressBytes();
+                            ipTemp = toAddress.GetAddressBytes();
                             toIPEnd = ipTemp[3];
                         }
                         else toIPEnd = 255;
@@ -152,7 +152,7 @@ namespace Zalmerio.FctTool.Core
                 }
             }
 
-            List<Socket> deviceInfo = new List<Socket>();
+            List<Socket> bootSockets = new List<Socket>();
 
             int oldProgressTimeout = 0;
 
@@ -204,7 +204,7 @@ namespace Zalmerio.FctTool.Core
                                     SocketItem = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp),
                                     Device = target
                                 };
-                                deviceInfo.Add(connData.SocketItem);
+                                bootSockets.Add(connData.SocketItem);
                                 connData.SocketItem.BeginConnect(targetReceived.AddressRaw, TargetConstants.DebugPort, ConnectedToBootPortCallback, connData);
                                 break;
                             }
@@ -233,9 +233,9 @@ namespace Zalmerio.FctTool.Core
                 notifier.SetProgress(0, ProgressTriggerType.Change, targetDatabase.Count - 1);
             }
 
-            foreach (var scon in deviceInfo)
+            foreach (var socket in bootSockets)
             {
-                scon.Close();
+                socket.Close();
             }
 
             notifier.SetProgress(0, ProgressTriggerType.End, targetDatabase.Count);
@@ -329,11 +329,11 @@ namespace Zalmerio.FctTool.Core
                     // Only null parameters fall back to stored values; a whitespace string is kept
                     // and IPAddress.Parse throws on it.
                     var targetAddr = IPAddress.Parse(newAddress ?? target.IPAddress);
-                    var newsub = IPAddress.Parse(newSubnet ?? target.IPSubnetMask);
+                    var targetSubnet = IPAddress.Parse(newSubnet ?? target.IPSubnetMask);
                     var targetGw = IPAddress.Parse(newGateway ?? target.IPGateway);
 
                     if (it.ConfigureTarget(target.AddressRaw, target.MacAddressRaw, targetAddr,
-                        newsub, targetGw, useDHCP))
+                        targetSubnet, targetGw, useDHCP))
                     {
                         notifier.PrintMessage($"Device '{targetAddress}' successfull configured");
                     }
@@ -384,31 +384,31 @@ namespace Zalmerio.FctTool.Core
             // The first holder of a value is flagged as well as each later one. The MAC pass runs
             // second, so its message replaces the IP message and any earlier error such as
             // unreachable.
-            Dictionary<string, TargetDescriptor> ip_list = new Dictionary<string, TargetDescriptor>();
+            Dictionary<string, TargetDescriptor> firstHolders = new Dictionary<string, TargetDescriptor>();
             TargetDescriptor o;
             foreach (TargetDescriptor d in targets.Targets)
             {
-                if (ip_list.TryGetValue(d.Address, out o))
+                if (firstHolders.TryGetValue(d.Address, out o))
                 {
                     o.Error = d.Error = "duplicated ip address";
                 }
                 else
                 {
-                    ip_list.Add(d.Address, d);
+                    firstHolders.Add(d.Address, d);
                 }
             }
 
-            ip_list.Clear();
+            firstHolders.Clear();
 
             foreach (TargetDescriptor d in targets.Targets)
             {
-                if (ip_list.TryGetValue(d.MacAddress, out o))
+                if (firstHolders.TryGetValue(d.MacAddress, out o))
                 {
                     o.Error = d.Error = "duplicated mac address";
                 }
                 else
                 {
-                    ip_list.Add(d.MacAddress, d);
+                    firstHolders.Add(d.MacAddress, d);
                 }
             }
         }
