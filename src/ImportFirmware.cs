@@ -77,9 +77,9 @@ namespace Zalmerio.FctTool.Core
                 miniAnt.Load(cdiFile);
                 miniAnt.ExecuteIfExist("pre.import");
 
-                var ftFw = ParentToolCore.Firmwares.Import(fileName);
+                var importedFirmware = ParentToolCore.Firmwares.Import(fileName);
                 miniAnt = new MiniAnt(this);
-                cdiFile = ParentToolCore.Firmwares.GetCdiPath(ftFw.Id);
+                cdiFile = ParentToolCore.Firmwares.GetCdiPath(importedFirmware.Id);
                 miniAnt.Load(cdiFile);
                 miniAnt.ExecuteIfExist("post.import");
             }

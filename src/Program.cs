@@ -145,11 +145,11 @@ namespace Zalmerio.FctTool.Core
         {
             // Scales value to 40 cells: with a maximum of 200 and a value of 50, 50*40/200 = 10
             // stars are shown.
-            int divider = value * 40 / progressMaxValue;
+            int filledCells = value * 40 / progressMaxValue;
 
             for (int i = 0; i < 40; ++i)
             {
-                Console.Write(i < divider ? '*' : '.');
+                Console.Write(i < filledCells ? '*' : '.');
             }
 
             // The value is padded to the width of the maximum and the line ends with a carriage

@@ -196,7 +196,7 @@ namespace Zalmerio.FctTool.Core
         /// Company, product and version come from assembly attributes of the executing assembly; a
         /// missing attribute leaves its part empty rather than failing.
         /// </summary>
-        private void PrintVersion(bool extentedInformation)
+        private void PrintVersion(bool extendedInformation)
         {
             Assembly entryAsm = Assembly.GetExecutingAssembly();
             string companyName = string.Empty;
@@ -222,7 +222,7 @@ namespace Zalmerio.FctTool.Core
             }
 
             this.PrintMessage(CommandType.None, string.Format(CultureInfo.InvariantCulture, "{0} - {1} - Ver. {2}", companyName, productName, version));
-            if (extentedInformation)
+            if (extendedInformation)
             {
                 // The extended line adds the value of the hgversion string resource.
                 this.PrintMessage(CommandType.None, string.Format(CultureInfo.InvariantCulture, "Version id = {0}", Resources.hgversion));
@@ -394,49 +394,49 @@ namespace Zalmerio.FctTool.Core
             if (null == result)
             {
                 // Check if the name is a child reference
-                int hasChilds = settingId.IndexOfAny(new char[] { '.', '[' });
+                int childIndex = settingId.IndexOfAny(new char[] { '.', '[' });
                 // Only the base name before the first '.' or '[' is looked up in the parser:
                 // "--FROM[1]" and "--FROM.COUNT" both resolve through "--FROM".
-                string sId = (hasChilds > 0) ? settingId.Substring(0, hasChilds) : settingId;
-                if (!this.allSettings.ContainsKey(sId))
+                string baseId = (childIndex > 0) ? settingId.Substring(0, childIndex) : settingId;
+                if (!this.allSettings.ContainsKey(baseId))
                 {
                     // Value not loaded yet
-                    if (this.parseArguments.Exists(sId))
+                    if (this.parseArguments.Exists(baseId))
                     {
-                        int valueCount = this.parseArguments.GetValueCount(sId);
+                        int valueCount = this.parseArguments.GetValueCount(baseId);
                         // An option given with no value is stored as the boolean true.
                         if (0 == valueCount)
                         {
                             // Boolean flag
-                            this.allSettings.Add(sId, new SettingInfo(sId, true));
+                            this.allSettings.Add(baseId, new SettingInfo(baseId, true));
                         }
                         else
                         {
                             // Parameter
-                            this.allSettings.Add(sId, new SettingInfo(sId, this.parseArguments.GetValue(sId)));
+                            this.allSettings.Add(baseId, new SettingInfo(baseId, this.parseArguments.GetValue(baseId)));
 
                             // It may be an array
                             for (int i = 0; i < valueCount; i++)
                             {
                                 // Each value is also stored by index, so "--X a b" yields --X,
                                 // --X[0]=a and --X[1]=b.
-                                string path = string.Format(CultureInfo.InvariantCulture, "{0}[{1}]", sId, i);
-                                this.allSettings.Add(path, new SettingInfo(path, this.parseArguments.GetValueByIndex(sId, i)));
+                                string path = string.Format(CultureInfo.InvariantCulture, "{0}[{1}]", baseId, i);
+                                this.allSettings.Add(path, new SettingInfo(path, this.parseArguments.GetValueByIndex(baseId, i)));
                             }
                         }
                     }
-                    else if (hasChilds < 0)
+                    else if (childIndex < 0)
                     {
                         // Not found, set a default value
-                        this.allSettings.Add(sId, new SettingInfo(sId, false));
+                        this.allSettings.Add(baseId, new SettingInfo(baseId, false));
                     }
 
                     // Add a count property
-                    string idCount = string.Format(CultureInfo.InvariantCulture, "{0}.COUNT", sId);
+                    string idCount = string.Format(CultureInfo.InvariantCulture, "{0}.COUNT", baseId);
                     // The count entry is stored even for absent options, so a later "NAME.COUNT"
                     // lookup finds a stored value instead of reparsing; a child lookup has stored
                     // it already when the base name comes later.
-                    this.allSettings[idCount] = new SettingInfo(idCount, this.parseArguments.GetValueCount(sId));
+                    this.allSettings[idCount] = new SettingInfo(idCount, this.parseArguments.GetValueCount(baseId));
 
                     // Try again to find the key
                     this.allSettings.TryGetValue(settingId, out result);
@@ -499,10 +499,10 @@ namespace Zalmerio.FctTool.Core
                     string txt = setting.Value as string;
                     if (null != txt)
                     {
-                        int vv;
-                        if (int.TryParse(txt, out vv))
+                        int parsed;
+                        if (int.TryParse(txt, out parsed))
                         {
-                            value = vv;
+                            value = parsed;
                         }
                         else
                         {

@@ -229,10 +229,10 @@ namespace Zalmerio.FctTool.Core
         /// Split a path in the local file system and a path in a zip package
         /// </summary>
         /// <param name="fileName">Local or packed file name</param>
-        /// <param name="path1">Path in the local file system</param>
-        /// <param name="path2">Path inside the zip package, empty if the file is not packed</param>
+        /// <param name="localFile">Path in the local file system</param>
+        /// <param name="entryPath">Path inside the zip package, empty if the file is not packed</param>
         /// <returns>True: the file is inside a zip package</returns>
-        private static bool SplitZip(string fileName, out string path1, out string path2)
+        private static bool SplitZip(string fileName, out string localFile, out string entryPath)
         {
             // "C:\ziptestone.zip\a\b\c.txt",       Shlwapi.dll = "C:\ziptestone.zip" + "a/b/c.txt"
             //                                      A non-existing file returns the whole file name without directory separators
@@ -292,8 +292,8 @@ namespace Zalmerio.FctTool.Core
                 localPath.Append(tree[tree.Length - 1]);
             }
 
-            path1 = localPath.ToString();
-            path2 = packagePath.ToString();
+            localFile = localPath.ToString();
+            entryPath = packagePath.ToString();
             return isPackage;
         }
 
